@@ -12,7 +12,7 @@ using System.IO;
 using System.Net;
 
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using Pelrivel.PelrivelChicagoApi;
 using Pelrivel.Queue;
 
@@ -179,8 +179,8 @@ namespace Pelrivel
         public static string RemoveDiacriticals(string txt)
         {
             // Compatibility decomposition splits accented letters into a base letter plus marks;
-            // the ASCII conversion then turns the marks into '?' and not into nothing.
-            string formD = txt.Normalize(NormalizationForm.FormKD);
+            // the marks are dropped before the ASCII conversion.
+            string formD = new string(txt.Normalize(NormalizationForm.FormKD).Where(c => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark).ToArray());
             byte[] utf16Bytes = Encoding.Unicode.GetBytes(formD);
             byte[] asciiBytes = Encoding.Convert(Encoding.Unicode, Encoding.ASCII, utf16Bytes);
             return Encoding.ASCII.GetString(asciiBytes);
@@ -199,6 +199,9 @@ namespace Pelrivel
         /* initialization functions */
         public string InitializeApiEndpoint(string api) 
         {
+          // An ApiUrl in config.xml is used instead of the two hosts below.
+          if (this.settings.conf.Settings["ApiUrl"].Value != "")
+            return this.settings.conf.Settings["ApiUrl"].Value;
           // Only the exact value "TESTING" selects the test endpoint; anything else, including
           // null, selects production.
           if (this.SessionEnv == "TESTING")
@@ -228,8 +231,7 @@ namespace Pelrivel
 
         public void LogFinvoice(string invoiceFile)
         {
-            // The absolute path only matches an InvoiceDetails root element.
-            const string xpath = "/InvoiceDetails/InvoiceNumber";
+            const string xpath = "/Finvoice/InvoiceDetails/InvoiceNumber";
 
             // The resolver is off so external entities and DTDs are not fetched while the invoice
             // is read.
@@ -288,6 +290,7 @@ namespace Pelrivel
             {
               // Liinos archive directory for moving files
               string dir = Path.GetDirectoryName(liinosFile).ToString() + "\\Archive\\";
+              this.CreateDir(dir);
 
               // We need to scramble the filenames because now they are similar
               int timestamp = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
@@ -306,8 +309,9 @@ namespace Pelrivel
               // its closing tag and read alone.
               foreach(var xmlstr in File.ReadAllText(liinosFile).Split(new string[] { "</Liinos_XML>" }, StringSplitOptions.RemoveEmptyEntries))
               {
-                if (!String.IsNullOrEmpty(xmlstr))
+                if (!String.IsNullOrWhiteSpace(xmlstr))
                 {
+                  pdfFile = String.Empty;
                   // Find PDF file
                   XPathNavigator nav;
                   XPathNodeIterator nodes = null;
@@ -325,8 +329,6 @@ namespace Pelrivel
                   // Get PID first
                   try
                   {
-                    // pdfFile is not cleared between documents, so a document without a PID adds
-                    // the previous PID again.
                     pdfFile = nav.SelectSingleNode("//Liinos_XML/Data/Header[@Type=\"\"]/References/Reference[@Type='PID']/Ref").Value;
                   }
                   catch
@@ -481,6 +483,7 @@ namespace Pelrivel
               {
                 // Generic Archive directory for moving files
                 string dir = System.IO.Path.GetDirectoryName(xmlFile).ToString() + "\\Archive\\";
+                this.CreateDir(dir);
 
                 // We need to scramble the filenames because now they are similar
                 int timestamp = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;

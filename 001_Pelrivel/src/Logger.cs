@@ -43,17 +43,17 @@ namespace Pelrivel
             {
                 try 
                 {
-                    logtext = "[" + Truncate(settings.GetUserCompanySetting("CompanyName").Value, 12) + "] " + logtext;
-                    // An empty company name gives "[] "; the fallback ids then replace the whole
-                    // message rather than prefixing it.
-                    if (logtext == "[] ")
+                    string tag = "[" + Truncate(settings.GetUserCompanySetting("CompanyName").Value, 12) + "] ";
+                    // An empty company name falls back to the company id.
+                    if (tag == "[] ")
                     {
-                        logtext = "[" + settings.CurrentCompany + "] ";
-                        if (logtext == "[] ")
+                        tag = "[" + settings.CurrentCompany + "] ";
+                        if (tag == "[] ")
                         {
-                            logtext = "[" + Pelrivel.Core.Instance.CurrentCompany + "] ";
+                            tag = "[" + Pelrivel.Core.Instance.CurrentCompany + "] ";
                         }
                     }
+                    logtext = tag + logtext;
                 }
                 catch (Exception)
                 {
@@ -114,9 +114,14 @@ namespace Pelrivel
                 // logging fails
             }
 
-            // This call is not wrapped, so an event-log failure reaches the caller and skips the
-            // file log and the email.
-            WriteToEventLog(logtext, type, converted_id, category);
+            try
+            {
+                WriteToEventLog(logtext, type, converted_id, category);
+            }
+            catch (Exception)
+            {
+                // logging fails
+            }
 
             try
             {

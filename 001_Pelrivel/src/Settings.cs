@@ -68,9 +68,8 @@ namespace Pelrivel
             {
                 try
                 {
-                    // Convert.ToInt16 overflows past 32767, and any parse failure or a missing
-                    // value reads as 0, so the count starts again from 0.
-                    return Convert.ToInt16(this.GetUserCompanyStat("InvoicesSent").Value);
+                    // Any parse failure or a missing value reads as 0.
+                    return Convert.ToInt32(this.GetUserCompanyStat("InvoicesSent").Value);
                 }
                 catch (Exception)
                 {
