@@ -49,7 +49,8 @@ namespace Tests
             form.sendFormat.SelectedItem = "finvoicemultiple";
             form.SaveClick(null, null);
             int sent = Env.Sent;
-            File.WriteAllText(Path.Combine(watched, "w1.xml"), "<Finvoice/>");
+            File.WriteAllText(Path.Combine(Env.Dir, "w1.xml"), "<Finvoice/>");
+            File.Move(Path.Combine(Env.Dir, "w1.xml"), Path.Combine(watched, "w1.xml"));
             Env.WaitFor(() => File.Exists(Path.Combine(Env.Received, "w1.xml")));
             Env.WaitFor(() =>
             {
