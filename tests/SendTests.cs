@@ -68,6 +68,15 @@ namespace Tests
             var noKey = new ApiKeys { company_uuid = Env.Company, user_api_key = "" };
             Env.Logged("Sending r1.xml failed: user_api_key is missing", () => core.Service_SendInvoice("finvoicemultiple", noKey, path, "Acme"));
             Assert.Equal(sent, Env.Sent);
+
+            // A Liinos file naming a missing PDF fails alone; the next Liinos file is still sent.
+            Env.Logged("Error creating ZIP file for liinos, files missing?", () => core.Service_SendInvoice("liinos", Env.Keys, Env.Write("r2.xml", Liinos.Replace("l1", "r2")), "Acme"));
+            foreach (string name in new[] { "r3a.pdf", "r3b.pdf", "r3.xml" })
+            {
+                Env.Write(name, Liinos.Replace("l1", "r3"));
+            }
+            core.Service_SendInvoice("liinos", Env.Keys, Path.Combine(Env.Out, "r3.xml"), "Acme");
+            Env.WaitFor(() => Env.Sent == sent + 1);
         }
 
         [Fact]

@@ -235,7 +235,9 @@ namespace Pelrivel
 
             // The resolver is off so external entities and DTDs are not fetched while the invoice
             // is read.
-            XPathDocument x = new XPathDocument(new XmlTextReader(invoiceFile) { XmlResolver = null });
+            XPathDocument x;
+            using (XmlTextReader reader = new XmlTextReader(invoiceFile) { XmlResolver = null })
+                x = new XPathDocument(reader);
             XPathNodeIterator nodes = x.CreateNavigator().Select(xpath);
 
             var invoiceNumbers = new List<String>(); 
@@ -261,7 +263,9 @@ namespace Pelrivel
             // as the absolute path above.
             const string xpath = "InvoiceDetails/InvoiceNumber";
 
-            XPathDocument x = new XPathDocument(new XmlTextReader(invoiceFile) { XmlResolver = null });
+            XPathDocument x;
+            using (XmlTextReader reader = new XmlTextReader(invoiceFile) { XmlResolver = null })
+                x = new XPathDocument(reader);
             XPathNodeIterator nodes = x.CreateNavigator().Select(xpath);
 
             var invoiceNumbers = new List<String>();
@@ -286,6 +290,7 @@ namespace Pelrivel
         /// </summary>
         public string ZipLiinos(string liinosFile)
         {
+            ZipOutputStream sOut = null;
             try
             {
               // Liinos archive directory for moving files
@@ -363,7 +368,7 @@ namespace Pelrivel
 
               // Create "liinos.zip", compression level 3
               string zipFile = System.IO.Path.GetTempPath() + "\\liinos.zip";
-              ZipOutputStream sOut = new ZipOutputStream(File.Create(zipFile));
+              sOut = new ZipOutputStream(File.Create(zipFile));
               sOut.SetLevel(3);
 
               // Put the XML file in the ZIP-file
@@ -421,6 +426,12 @@ namespace Pelrivel
                 log.AppendToLog(String.Format(strings.GetString("{0} ZIP creation failed: "), "LiinosXml") + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
+            finally
+            {
+                // Closes the ZIP and its file on failure too; a second Close does nothing.
+                if (sOut != null)
+                    sOut.Close();
+            }
        }
 
         private static string GetAttachmentPath(string baseDir, string fileName)
@@ -475,6 +486,7 @@ namespace Pelrivel
         /// </summary>
         public string ZipGeneric(string xmlFile, string sendFormat)
         {
+            ZipOutputStream sOut = null;
             try
             {
               string pdfFile = System.IO.Path.GetDirectoryName(xmlFile).ToString() + "\\" + System.IO.Path.GetFileNameWithoutExtension(xmlFile).ToString() + ".pdf";
@@ -491,7 +503,7 @@ namespace Pelrivel
 
                 // Create a ZIP named after the XML file, compression level 3
                 string zipFile = System.IO.Path.GetTempPath() + "\\" + System.IO.Path.GetFileNameWithoutExtension(xmlFile) + ".zip";
-                ZipOutputStream sOut = new ZipOutputStream(File.Create(zipFile));
+                sOut = new ZipOutputStream(File.Create(zipFile));
                 sOut.SetLevel(3);
 
                 // Put the XML file in the ZIP-file
@@ -550,6 +562,11 @@ namespace Pelrivel
                 Logger log = new Logger(this.settings);
                 log.AppendToLog(String.Format(strings.GetString("{0} ZIP creation failed: "), sendFormat) + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
+            }
+            finally
+            {
+                if (sOut != null)
+                    sOut.Close();
             }
         }
 

@@ -182,7 +182,11 @@ namespace Pelrivel
 
             MailMessage mail = new MailMessage(smtpSettings["SenderEmail"].Value, smtpSettings["RecipientEmail"].Value, "Pelrivel Connector error message", errorMessage);
             mail.BodyEncoding = UTF8Encoding.UTF8;
-            client.Send(mail);
+            using (client)
+            using (mail)
+            {
+                client.Send(mail);
+            }
         }
     }
 }
