@@ -235,10 +235,10 @@ namespace Pelrivel
 
             // The resolver is off so external entities and DTDs are not fetched while the invoice
             // is read.
-            XPathDocument x;
+            XPathDocument document;
             using (XmlTextReader reader = new XmlTextReader(invoiceFile) { XmlResolver = null })
-                x = new XPathDocument(reader);
-            XPathNodeIterator nodes = x.CreateNavigator().Select(xpath);
+                document = new XPathDocument(reader);
+            XPathNodeIterator nodes = document.CreateNavigator().Select(xpath);
 
             var invoiceNumbers = new List<String>(); 
             var numbers = 0;
@@ -263,10 +263,10 @@ namespace Pelrivel
             // as the absolute path above.
             const string xpath = "InvoiceDetails/InvoiceNumber";
 
-            XPathDocument x;
+            XPathDocument document;
             using (XmlTextReader reader = new XmlTextReader(invoiceFile) { XmlResolver = null })
-                x = new XPathDocument(reader);
-            XPathNodeIterator nodes = x.CreateNavigator().Select(xpath);
+                document = new XPathDocument(reader);
+            XPathNodeIterator nodes = document.CreateNavigator().Select(xpath);
 
             var invoiceNumbers = new List<String>();
             var numbers = 0;
@@ -328,8 +328,8 @@ namespace Pelrivel
 
                   var stringReader = new StringReader(input.Trim());
                   var xmlReader = XmlReader.Create(stringReader);
-                  XPathDocument z = new XPathDocument(xmlReader);
-                  nav = z.CreateNavigator();
+                  XPathDocument document = new XPathDocument(xmlReader);
+                  nav = document.CreateNavigator();
 
                   // Get PID first
                   try
@@ -733,7 +733,7 @@ namespace Pelrivel
                 }
                 catch (Exception ex)
                 {
-                  log.AppendToLog(strings.GetString("Error opening files!") + " " + ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
+                  log.AppendToLog(strings.GetString("Error opening files!") + " " + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 }
             }
         }
@@ -769,7 +769,7 @@ namespace Pelrivel
                 }
                 catch (Exception ex)
                 {
-                  log.AppendToLog(strings.GetString("Error opening files: ") + ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
+                  log.AppendToLog(strings.GetString("Error opening files: ") + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 }
             }
         }

@@ -8,10 +8,10 @@ namespace SelvaTec {
 		/// </summary>
 		[STAThread]
 		static void Main(string[] args) {
-			var m = Pelrivel.Core.Instance;
+			var core = Pelrivel.Core.Instance;
 			// Applies the saved culture before any form is created, so the forms pick up resources
 			// for that language.
-			System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(m.settings.conf.Settings["Language"].Value);
+			System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(core.settings.conf.Settings["Language"].Value);
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			// Another process with this executable's name means a second copy is running.
@@ -21,13 +21,13 @@ namespace SelvaTec {
 				MessageBox.Show("Applicaton is already running.");
 				return;
 			}
-			if (string.IsNullOrEmpty(m.settings.conf.Settings["Language"].Value)) {
+			if (string.IsNullOrEmpty(core.settings.conf.Settings["Language"].Value)) {
 				LanguageForm lf = new LanguageForm();
 				if (lf.ShowDialog() == DialogResult.OK) {
 					lf.Close();
 					// Re-applies the culture so the sign-in and main windows use the newly chosen
 					// language.
-					System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(m.settings.conf.Settings["Language"].Value);
+					System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(core.settings.conf.Settings["Language"].Value);
 				}
 			}
 			LoginForm lgf = new LoginForm();
