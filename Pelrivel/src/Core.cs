@@ -241,11 +241,9 @@ namespace Pelrivel
             XPathNodeIterator nodes = document.CreateNavigator().Select(xpath);
 
             var invoiceNumbers = new List<String>(); 
-            var numbers = 0;
             while (nodes.MoveNext())
             {
               invoiceNumbers.Add(nodes.Current.Value);
-              numbers++;
             }
 
             // Log data
@@ -269,11 +267,9 @@ namespace Pelrivel
             XPathNodeIterator nodes = document.CreateNavigator().Select(xpath);
 
             var invoiceNumbers = new List<String>();
-            var numbers = 0;
             while (nodes.MoveNext())
             {
                 invoiceNumbers.Add(nodes.Current.Value);
-                numbers++;
             }
 
             // Log data
@@ -361,7 +357,7 @@ namespace Pelrivel
                   // attachments.
                   while (nodes.MoveNext())
                   {
-                    files.Add(nodes.Current.Value.ToString());
+                    files.Add(nodes.Current.Value);
                   }
                 }
               }
@@ -423,7 +419,7 @@ namespace Pelrivel
             catch (Exception ex)
             {
                 Logger log = new Logger(this.settings);
-                log.AppendToLog(String.Format(strings.GetString("{0} ZIP creation failed: "), "LiinosXml") + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                log.AppendToLog(String.Format(strings.GetString("{0} ZIP creation failed: "), "LiinosXml") + ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
             finally
@@ -560,7 +556,7 @@ namespace Pelrivel
             catch (Exception ex)
             {
                 Logger log = new Logger(this.settings);
-                log.AppendToLog(String.Format(strings.GetString("{0} ZIP creation failed: "), sendFormat) + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                log.AppendToLog(String.Format(strings.GetString("{0} ZIP creation failed: "), sendFormat) + ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
             finally
@@ -733,7 +729,7 @@ namespace Pelrivel
                 }
                 catch (Exception ex)
                 {
-                  log.AppendToLog(strings.GetString("Error opening files!") + " " + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                  log.AppendToLog(strings.GetString("Error opening files!") + " " + ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
                 }
             }
         }
@@ -769,7 +765,7 @@ namespace Pelrivel
                 }
                 catch (Exception ex)
                 {
-                  log.AppendToLog(strings.GetString("Error opening files: ") + ex.Message.ToString() + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                  log.AppendToLog(strings.GetString("Error opening files: ") + ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
                 }
             }
         }
